@@ -518,9 +518,10 @@ public class SetupForm : Form
     static void Shortcut(string lnkPath, string target, string dir)
     {
         // Late-binds to the WScript.Shell COM object through reflection, so no interop assembly is
-        // referenced. CreateShortcut returns a shortcut object for the path whether or not the
-        // .lnk file exists yet.
-        Type shellType = Type.GetTypeFromProgID("WScript.Shell");
+        // referenced; where a WScript.dll stands beside the program (Mono has no COM), its
+        // WScript.Shell class is used instead. CreateShortcut returns a shortcut object for the
+        // path whether or not the .lnk file exists yet.
+        Type shellType = Type.GetType("WScript.Shell, WScript") ?? Type.GetTypeFromProgID("WScript.Shell");
         object shell = Activator.CreateInstance(shellType);
         object lnk = shellType.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnkPath });
         Type lnkType = lnk.GetType();
