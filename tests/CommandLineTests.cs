@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Xml.Linq;
 using Xunit;
 
@@ -44,13 +45,16 @@ public class CommandLineTests : IDisposable
         psi.EnvironmentVariables["HOME"] = _home;
         psi.EnvironmentVariables["TMPDIR"] = _home;
         StringBuilder err = new StringBuilder();
+        ManualResetEvent closed = new ManualResetEvent(false);
         using (Process p = new Process { StartInfo = psi })
         {
-            // Read as it comes: cmd.exe, started by Purge, holds the pipe open after setup.exe exits.
-            p.ErrorDataReceived += (s, e) => err.AppendLine(e.Data);
+            // Read as it comes: cmd.exe, started by Purge, holds the pipe open after setup.exe exits,
+            // so the end of the stream is awaited only briefly.
+            p.ErrorDataReceived += (s, e) => { if (e.Data == null) closed.Set(); else err.AppendLine(e.Data); };
             p.Start();
             p.BeginErrorReadLine();
             Assert.True(p.WaitForExit(60000));
+            closed.WaitOne(500);
             return Tuple.Create(p.ExitCode, err.ToString());
         }
     }
@@ -211,7 +215,7 @@ public class CommandLineTests : IDisposable
         Directory.CreateDirectory(dir);
 
         Assert.Equal(0, Run(Setup, "--purge", dir).Item1);
-        System.Threading.Thread.Sleep(3500);
+        Thread.Sleep(3500);
         Assert.True(Directory.Exists(dir));
     }
 }
