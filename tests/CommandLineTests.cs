@@ -13,6 +13,8 @@ using Xunit;
 public class CommandLineTests : IDisposable
 {
     const string APP_LNK = "UKK云签到.lnk", LEGACY_LNK = "签到云客户端.lnk";
+    const string UNINSTALL_KEY = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\QianDaoClient";
+    const string RUN_KEY = @"Software\Microsoft\Windows\CurrentVersion\Run";
     static readonly string[] RES = { "app.exe", "core.dll", "win.dll", "loader.dll" };
     static readonly string[] OUT = { "QianDaoClient.exe", "Microsoft.Web.WebView2.Core.dll", "Microsoft.Web.WebView2.WinForms.dll", "WebView2Loader.dll" };
     static readonly string Setup = typeof(SetupForm).Assembly.Location;
@@ -111,7 +113,7 @@ public class CommandLineTests : IDisposable
             Assert.Equal(exe, File.ReadAllLines(Path.Combine(folder, APP_LNK))[0]);
             Assert.False(File.Exists(Path.Combine(folder, LEGACY_LNK)));
         }
-        Dictionary<string, string> v = Values(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\QianDaoClient");
+        Dictionary<string, string> v = Values(UNINSTALL_KEY);
         Assert.Equal("UKK云签到", v["DisplayName"]);
         Assert.Equal("1.2.11", v["DisplayVersion"]);
         Assert.Equal("UKK云签到", v["Publisher"]);
@@ -151,7 +153,7 @@ public class CommandLineTests : IDisposable
         Assert.False(outside.HasExited);
         Assert.Equal(Resource(RES[0]), File.ReadAllBytes(Path.Combine(DefaultDir, OUT[0])));
         Assert.Equal(Resource(RES[1]), File.ReadAllBytes(Path.Combine(DefaultDir, OUT[1])));
-        Assert.Equal(DefaultDir, Values(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\QianDaoClient")["InstallLocation"]);
+        Assert.Equal(DefaultDir, Values(UNINSTALL_KEY)["InstallLocation"]);
     }
 
     [Theory]
@@ -163,7 +165,7 @@ public class CommandLineTests : IDisposable
         Assert.Equal(0, Run(Setup, "/S", "/D=" + dir).Item1);
         File.WriteAllText(Path.Combine(Desktop, LEGACY_LNK), "");
         File.WriteAllText(Path.Combine(Programs, LEGACY_LNK), "");
-        string run = KeyFile(@"Software\Microsoft\Windows\CurrentVersion\Run");
+        string run = KeyFile(RUN_KEY);
         Directory.CreateDirectory(Path.GetDirectoryName(run));
         File.WriteAllText(run, "<values><value name=\"TALDENEXQianDao\" type=\"string\">x</value><value name=\"Other\" type=\"string\">y</value></values>");
         Assert.True(Wait.For(() => File.Exists(Path.Combine(dir, "QianDaoClient.log"))));
@@ -176,8 +178,8 @@ public class CommandLineTests : IDisposable
         foreach (string folder in new[] { Desktop, Programs })
             foreach (string lnk in new[] { APP_LNK, LEGACY_LNK })
                 Assert.False(File.Exists(Path.Combine(folder, lnk)));
-        Assert.False(File.Exists(KeyFile(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\QianDaoClient")));
-        Dictionary<string, string> left = Values(@"Software\Microsoft\Windows\CurrentVersion\Run");
+        Assert.False(File.Exists(KeyFile(UNINSTALL_KEY)));
+        Dictionary<string, string> left = Values(RUN_KEY);
         Assert.False(left.ContainsKey("TALDENEXQianDao"));
         Assert.True(left.ContainsKey("Other"));
         Assert.True(File.Exists(Path.Combine(_home, "QianDaoUninstall.exe")));
