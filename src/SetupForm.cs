@@ -154,7 +154,12 @@ public class SetupForm : Form
                 // The dialog opens at the folder currently typed; cancelling leaves the text
                 // unchanged.
                 dlg.SelectedPath = _path.Text;
-                if (dlg.ShowDialog(this) == DialogResult.OK) _path.Text = dlg.SelectedPath;
+                // A chosen folder that holds other files gets a QianDaoClient subfolder, because
+                // Uninstall deletes the install folder in full; an empty folder or an earlier
+                // install is used as it is.
+                if (dlg.ShowDialog(this) == DialogResult.OK)
+                    _path.Text = Directory.GetFileSystemEntries(dlg.SelectedPath).Length > 0 && !File.Exists(Path.Combine(dlg.SelectedPath, "QianDaoClient.exe"))
+                        ? Path.Combine(dlg.SelectedPath, "QianDaoClient") : dlg.SelectedPath;
             }
         };
         Controls.Add(browse);

@@ -65,6 +65,38 @@ public class WindowTests : IDisposable
             Assert.Equal(_dir, Get<TextBox>(next, "_path").Text);
     }
 
+    // Opens the folder dialog at dir, as typed, and accepts it with OK.
+    static string Browse(SetupForm form, string dir)
+    {
+        TextBox path = Get<TextBox>(form, "_path");
+        path.Text = dir;
+        Timer t = new Timer { Interval = 300 };
+        t.Tick += (s, e) =>
+        {
+            foreach (Form f in Application.OpenForms)
+                if (f != form && f.AcceptButton != null) { t.Stop(); f.AcceptButton.PerformClick(); return; }
+        };
+        t.Start();
+        foreach (Control c in form.Controls) if (c.Text == "浏览…") Call(c, "OnClick", EventArgs.Empty);
+        return path.Text;
+    }
+
+    [Fact]
+    public void BrowsingToAFolderHoldingOtherFilesOffersASubfolderButKeepsAnEarlierInstall()
+    {
+        Directory.CreateDirectory(_dir);
+        File.WriteAllText(Path.Combine(_dir, "other.txt"), "");
+        string earlier = Path.Combine(_dir, "QD");
+        Directory.CreateDirectory(earlier);
+        File.WriteAllText(Path.Combine(earlier, "QianDaoClient.exe"), "");
+        using (SetupForm form = new SetupForm())
+        {
+            form.Show();
+            Assert.Equal(Path.Combine(_dir, "QianDaoClient"), Browse(form, _dir));
+            Assert.Equal(earlier, Browse(form, earlier));
+        }
+    }
+
     [Fact]
     public void EmptyPathKeepsTheWindowOpenWithARedErrorAndTheButtonBack()
     {
